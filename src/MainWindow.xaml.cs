@@ -168,6 +168,8 @@ namespace PopupPreview
 
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
+            System.Diagnostics.Process.Start(e.Uri.OriginalString);
+            e.Handled = true;
         }
 
         private void Button_Render_Click(object sender, RoutedEventArgs e)
