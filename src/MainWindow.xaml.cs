@@ -42,13 +42,20 @@ namespace PopupPreview
                         needContinue = true;
                     else if (args[i] == "/x")
                         needCancel = true;
-                    else if (args[i] == "/f")
+                    else if (args[i] == "/f" && i + 1 < args.Length)
                     {
                         var filename = args[i + 1];
-                        strMsg = File.ReadAllText(filename);
+                        try
+                        {
+                            strMsg = File.ReadAllText(filename);
+                        }
+                        catch (Exception ex)
+                        {
+                            MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
+                        }
                         i++;
                     }
-                    else if (args[i] == "/m")
+                    else if (args[i] == "/m" && i + 1 < args.Length)
                     {
                         strMsg = args[i + 1];
                         i++;
@@ -146,8 +153,10 @@ namespace PopupPreview
                 inlineParts = ((Paragraph)((Section)XamlReader.Parse(xamlContent)).Blocks.FirstBlock).Inlines;
 
             }
-            catch
+            catch (Exception ex)
             {
+                boundHtmlBlock.Inlines.Clear();
+                MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 
@@ -168,7 +177,14 @@ namespace PopupPreview
 
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
-            System.Diagnostics.Process.Start(e.Uri.OriginalString);
+            try
+            {
+                System.Diagnostics.Process.Start(e.Uri.OriginalString);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
             e.Handled = true;
         }
 
