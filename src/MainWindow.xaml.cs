@@ -191,7 +191,7 @@ namespace PopupPreview
         private void Button_Render_Click(object sender, RoutedEventArgs e)
         {
             var strMsg = TextBox_EnterMsg.Text;
-            if (Chkbox_Full.IsChecked.GetValueOrDefault() && Chkbox_Full.IsChecked == true)
+            if (Chkbox_Full.IsChecked == true)
             {
                 warning.Width = _width_GridWarning + _redirectlist_Width;
                 RedirectMarker.Visibility = Visibility.Visible;
