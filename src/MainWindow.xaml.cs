@@ -169,7 +169,7 @@ namespace PopupPreview
                 {
                     var hLink = i as Hyperlink;
                     hLink.FocusVisualStyle = null;
-                    hLink.RequestNavigate += new RequestNavigateEventHandler(Hyperlink_RequestNavigate);
+                    hLink.RequestNavigate += Hyperlink_RequestNavigate;
                 }
                 boundHtmlBlock.Inlines.Add(i);
             }
