@@ -160,10 +160,10 @@ namespace PopupPreview
                 return;
             }
 
-            Inline[] pi = new Inline[inlineParts.Count];
-            inlineParts.CopyTo(pi, 0);
+            Inline[] inlines = new Inline[inlineParts.Count];
+            inlineParts.CopyTo(inlines, 0);
             boundHtmlBlock.Inlines.Clear();
-            foreach (Inline i in pi)
+            foreach (Inline i in inlines)
             {
                 if (i.GetType() == typeof(Hyperlink))
                 {
